@@ -1,0 +1,22 @@
+namespace QuavaRo.NfcBridge;
+
+static class Program
+{
+    [STAThread]
+    static void Main()
+    {
+        using Mutex gate = new(initiallyOwned: true, "QuavaRo.NfcBridge.SingleInstance", out bool createdNew);
+        if (!createdNew)
+        {
+            System.Windows.Forms.MessageBox.Show(
+                "Die CYVETO NFC Bridge laeuft bereits (siehe Tray-Icon).",
+                "CYVETO NFC Bridge",
+                System.Windows.Forms.MessageBoxButtons.OK,
+                System.Windows.Forms.MessageBoxIcon.Information);
+            return;
+        }
+
+        ApplicationConfiguration.Initialize();
+        Application.Run(new TrayApp());
+    }
+}
