@@ -98,7 +98,7 @@ public sealed class BridgeServer : IDisposable
             byte[] buffer = new byte[1024];
             while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
             {
-                WebSocketReceiveResult result = await ws.ReceiveAsync(buffer, ct);
+                WebSocketReceiveResult result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
                     await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", ct);
@@ -150,7 +150,7 @@ public sealed class BridgeServer : IDisposable
             return;
         string json = JsonSerializer.Serialize(payload);
         byte[] data = Encoding.UTF8.GetBytes(json);
-        await ws.SendAsync(data, WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
+        await ws.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
     }
 
     public void Dispose()
