@@ -12,7 +12,7 @@ namespace QuavaRo.NfcBridge.Tests;
 public class TrayAppTests
 {
     [Fact]
-    public void StartListensOnTheSettingsPortAndWritesTheRunEntry()
+    public async Task StartListensOnTheSettingsPortAndWritesTheRunEntry()
     {
         Autostart.Disable();
         TrayApp app = new();
@@ -22,7 +22,7 @@ public class TrayAppTests
             Task<HttpResponseMessage> get = http.GetAsync($"http://127.0.0.1:{BridgeSettings.Load().WebSocketPort}/");
             // the server's accept loop goes on in the UI thread's messages, which Application.Run pumps in the program
             Helpers.WaitFor(() => { Application.DoEvents(); return get.IsCompleted; }, "answer");
-            Assert.Equal(HttpStatusCode.BadRequest, get.Result.StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await get).StatusCode);
             using RegistryKey run = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run")!;
             Assert.Equal($"\"{Application.ExecutablePath}\"", run.GetValue("QuavaRo.NfcBridge"));
         }
