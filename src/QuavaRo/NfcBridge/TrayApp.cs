@@ -14,7 +14,6 @@ public sealed class TrayApp : ApplicationContext
     private readonly ToolStripMenuItem _autostartItem = new("Autostart");
     private readonly SynchronizationContext _ui;
     private readonly string _exePath = Application.ExecutablePath;
-    private int _clientCount;
 
     public TrayApp()
     {
@@ -40,7 +39,6 @@ public sealed class TrayApp : ApplicationContext
         _server = new BridgeServer(settings, version);
         _server.ClientCountChanged += count =>
         {
-            _clientCount = count;
             Log.Info($"Portal clients: {count}");
             UpdateStatus();
         };
@@ -82,8 +80,8 @@ public sealed class TrayApp : ApplicationContext
     {
         _readerItem.Text = _reader.HasReader ? "Leser bereit"
             : _reader.LastError is null ? "Kein Leser gefunden" : $"Kein Leser: {_reader.LastError}";
-        _clientsItem.Text = $"Portal-Tabs verbunden: {_clientCount}";
-        _icon.Text = $"CYVETO NFC Bridge - {(_reader.HasReader ? "Leser bereit" : "kein Leser")}, {_clientCount} Tab(s)";
+        _clientsItem.Text = $"Portal-Tabs verbunden: {_server.ClientCount}";
+        _icon.Text = $"CYVETO NFC Bridge - {(_reader.HasReader ? "Leser bereit" : "kein Leser")}, {_server.ClientCount} Tab(s)";
     }, null);
 
     protected override void ExitThreadCore()
