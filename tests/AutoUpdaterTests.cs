@@ -57,12 +57,14 @@ public class AutoUpdaterTests
         }
     }
 
-    [Fact]
-    public async Task Sha256MismatchReturnsFalseAndLeavesNoFile()
+    [Theory]
+    [InlineData("00", 2)]
+    [InlineData("", 1)] // without a hash nothing is downloaded
+    public async Task Sha256MismatchOrMissingReturnsFalseAndLeavesNoFile(string sha256, int requests)
     {
-        using HttpListener host = Serve("00");
+        using HttpListener host = Serve(sha256);
         Assert.False(await CheckAsync(true, Host + "update.json"));
-        Assert.Equal(2, _requests);
+        Assert.Equal(requests, _requests);
         Assert.False(File.Exists(Download));
     }
 

@@ -22,7 +22,8 @@ public sealed class AutoUpdater
 
     /// <summary>
     /// Fetches the update descriptor. When a newer version exists, downloads the new EXE next to the
-    /// current one and starts an updater script that swaps the files and relaunches the bridge.
+    /// current one and, when its SHA-256 matches the descriptor's, starts an updater script that swaps the files
+    /// and relaunches the bridge.
     /// </summary>
     public async Task<bool> CheckAndApplyAsync()
     {
@@ -33,7 +34,7 @@ public sealed class AutoUpdater
         {
             using HttpClient http = new() { Timeout = TimeSpan.FromSeconds(10) };
             UpdateInfo? info = await http.GetFromJsonAsync<UpdateInfo>(_settings.AutoUpdateUrl);
-            if (info is null || string.IsNullOrEmpty(info.Version) || string.IsNullOrEmpty(info.DownloadUrl))
+            if (info is null || string.IsNullOrEmpty(info.Version) || string.IsNullOrEmpty(info.DownloadUrl) || string.IsNullOrEmpty(info.Sha256))
                 return false;
 
             if (!IsNewer(info.Version, _currentVersion))
@@ -48,15 +49,12 @@ public sealed class AutoUpdater
             byte[] data = await http.GetByteArrayAsync(info.DownloadUrl);
             await File.WriteAllBytesAsync(tempPath, data);
 
-            if (!string.IsNullOrEmpty(info.Sha256))
+            using SHA256 sha = SHA256.Create();
+            string actual = Convert.ToHexString(sha.ComputeHash(data));
+            if (!actual.Equals(info.Sha256, StringComparison.OrdinalIgnoreCase))
             {
-                using SHA256 sha = SHA256.Create();
-                string actual = Convert.ToHexString(sha.ComputeHash(data));
-                if (!actual.Equals(info.Sha256, StringComparison.OrdinalIgnoreCase))
-                {
-                    File.Delete(tempPath);
-                    return false;
-                }
+                File.Delete(tempPath);
+                return false;
             }
 
             string batPath = Path.Combine(Path.GetDirectoryName(exePath)!, "update.bat");

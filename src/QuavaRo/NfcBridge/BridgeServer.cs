@@ -16,6 +16,7 @@ public sealed class BridgeServer : IDisposable
     private readonly string _version;
     private readonly List<WebSocket> _clients = new();
     private readonly object _clientsLock = new();
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
     private CancellationTokenSource? _cts;
 
     /// <summary>Fires whenever a Portal tab connects or disconnects.</summary>
@@ -144,13 +145,22 @@ public sealed class BridgeServer : IDisposable
         }
     }
 
-    private static async Task SendAsync(WebSocket ws, object payload)
+    /// <summary>Sends one at a time, as a WebSocket allows only one outstanding send.</summary>
+    private async Task SendAsync(WebSocket ws, object payload)
     {
         if (ws.State != WebSocketState.Open)
             return;
         string json = JsonSerializer.Serialize(payload);
         byte[] data = Encoding.UTF8.GetBytes(json);
-        await ws.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
+        await _sendLock.WaitAsync();
+        try
+        {
+            await ws.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
+        }
+        finally
+        {
+            _sendLock.Release();
+        }
     }
 
     public void Dispose()

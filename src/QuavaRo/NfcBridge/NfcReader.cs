@@ -14,6 +14,7 @@ public sealed class NfcReader : IDisposable
     private string[] _readerNames = Array.Empty<string>();
     private readonly object _lock = new();
     private string? _lastError;
+    private volatile bool _disposed;
 
     public event Action<string>? CardInserted;
     public event Action? CardRemoved;
@@ -101,6 +102,8 @@ public sealed class NfcReader : IDisposable
         while (true)
         {
             await Task.Delay(TimeSpan.FromSeconds(5));
+            if (_disposed)
+                return;
             try { Refresh(); } catch { /* keep watching */ }
         }
     }
@@ -151,6 +154,7 @@ public sealed class NfcReader : IDisposable
 
     public void Dispose()
     {
+        _disposed = true;
         _monitor?.Cancel();
         _monitor?.Dispose();
         _context?.Dispose();
