@@ -8,11 +8,11 @@ static class Program
         using Mutex gate = new(initiallyOwned: true, "QuavaRo.NfcBridge.SingleInstance", out bool createdNew);
         if (!createdNew)
         {
-            System.Windows.Forms.MessageBox.Show(
+            MessageBox.Show(
                 "Die CYVETO NFC Bridge laeuft bereits (siehe Tray-Icon).",
                 "CYVETO NFC Bridge",
-                System.Windows.Forms.MessageBoxButtons.OK,
-                System.Windows.Forms.MessageBoxIcon.Information);
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Information);
             return;
         }
 
