@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
-using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace QuavaRo.NfcBridge;
 
@@ -89,13 +89,13 @@ public sealed class AutoUpdater
 
     public sealed class UpdateInfo
     {
-        [System.Text.Json.Serialization.JsonPropertyName("version")]
+        [JsonPropertyName("version")]
         public string Version { get; set; } = "";
 
-        [System.Text.Json.Serialization.JsonPropertyName("downloadUrl")]
+        [JsonPropertyName("downloadUrl")]
         public string DownloadUrl { get; set; } = "";
 
-        [System.Text.Json.Serialization.JsonPropertyName("sha256")]
+        [JsonPropertyName("sha256")]
         public string? Sha256 { get; set; }
     }
 }
